@@ -19,8 +19,8 @@ namespace NetHelper
     public class NetHelper
     {
         /// <summary>
-        /// Shared success flag set false by the import and export workers on error; the Start
-        /// methods return it after their dialog closes.
+        /// Shared success flag set true by the Start methods and false by the import and export
+        /// workers on error; the Start methods return it after their dialog closes.
         /// </summary>
         public static bool czy_operacja_ok = true;
         public static int status_bledu = 0;
@@ -75,6 +75,7 @@ namespace NetHelper
 
         public static Boolean StartZapiszXmlMagZakupSprzedazInter(string filePath,int data,int id_uzytkownika, int id_firmy)
         {
+            czy_operacja_ok = true;
             //Praca w tle
             using (waitEksport = new WaitDialogEksport())
             {
@@ -89,31 +90,33 @@ namespace NetHelper
 
         public static Boolean StartImportMagZakupSprzedazInterPlikXml(int id_firmy, int id_mk_zrdanych, int id_uzytkownika, string filePath)
         {
+            czy_operacja_ok = true;
             //Praca w tle
-            using (waitEksport = new WaitDialogEksport())
+            using (waitEksport2 = new WaitDialogEksport2())
             {
-                ThreadPool.QueueUserWorkItem(o => executeImportMagZakupSprzedazInterPlik(id_firmy, id_mk_zrdanych, id_uzytkownika, filePath));
-                waitEksport.SetMsgLabel("Trwa buforowanie danych...");
-                waitEksport.ShowDialog();
+                ThreadPool.QueueUserWorkItem(o => { executeImportMagZakupSprzedazInterPlik(id_firmy, id_mk_zrdanych, id_uzytkownika, filePath); waitEksport2.HideWaitDialog(); });
+                waitEksport2.SetMsgLabel2("Trwa buforowanie danych...");
+                waitEksport2.ShowDialog();
             }
             return czy_operacja_ok;
         }
         public static Boolean StartImportMagZakupSprzedazInterBaza(int id_firmy, int id_mk_zrdanych, int id_uzytkownika, int data_eksportu)
         {
-
+            czy_operacja_ok = true;
             //Praca w tle
             
-            using (waitEksport = new WaitDialogEksport())
+            using (waitEksport2 = new WaitDialogEksport2())
             {
                
                 Thread t = new Thread(delegate()
                 {
                     executeImportMagZakupSprzedazInterBaza(id_firmy, id_mk_zrdanych, id_uzytkownika, data_eksportu);
+                    waitEksport2.HideWaitDialog();
                 });
 
-                waitEksport.SetMsgLabel("Trwa buforowanie danych...");
+                waitEksport2.SetMsgLabel2("Trwa buforowanie danych...");
                 t.Start();
-                waitEksport.ShowWaitDialog();
+                waitEksport2.ShowWaitDialog();
             }
             return czy_operacja_ok;
         }
@@ -124,6 +127,7 @@ namespace NetHelper
             {
                 string WyborEksportu = "pr_imp_TransferKupZakupSprzedazInter";
                 cn = new SqlConnection(NetHelperGlo.connectionString);
+                cn.InfoMessage += new SqlInfoMessageEventHandler(conn_InfoMessageEksport2);
                 SqlCommand cmd = new SqlCommand(WyborEksportu);
 
                 cmd.CommandTimeout = 0;
@@ -181,7 +185,7 @@ namespace NetHelper
         /// </summary>
         public static int StartImportKupZakupSprzedazInter(int id_kup_konfig_okno,int data)
         {
-            
+            czy_operacja_ok = true;
             //Praca w tle
 
             using (waitEksport2 = new WaitDialogEksport2())
@@ -195,7 +199,7 @@ namespace NetHelper
                 t.Start();
                 waitEksport2.ShowWaitDialog();
             }
-
+            status_bledu = czy_operacja_ok ? 0 : 1;
             return status_bledu;
         }
 
@@ -299,6 +303,7 @@ namespace NetHelper
                 cmd.Connection = cn;
                 cn.Open();
                 idTransakcjiImp = Convert.ToInt32(cmd.ExecuteScalar());
+                waitEksport.HideWaitDialog();
             }
             catch (Exception ex)
             {
@@ -459,9 +464,8 @@ namespace NetHelper
                         ws.CloseOutput = true;
 
                         // CloseOutput makes the writer close the file stream when it is disposed.
-                        // File.OpenWrite does not truncate, so a longer existing file keeps its
-                        // trailing bytes.
-                        using (XmlWriter w = XmlWriter.Create(File.OpenWrite(filePath), ws))
+                        // File.Create truncates an existing file.
+                        using (XmlWriter w = XmlWriter.Create(File.Create(filePath), ws))
                         {
                             // WriteNode with true copies the whole XML returned by the procedure,
                             // including default attributes.
@@ -472,6 +476,7 @@ namespace NetHelper
                 }
                 catch (IOException e)
                 {
+                    czy_operacja_ok = false;
                     MessageBox.Show(e.Message);
                 }
                 // The dialog is hidden even after an IOException, since that is caught inside and
@@ -480,6 +485,7 @@ namespace NetHelper
             }
             catch (SqlException ex)
             {
+                czy_operacja_ok = false;
                 waitEksport.HideWaitDialog();
                 MessageBox.Show(ex.Message);
             }
@@ -705,7 +711,7 @@ namespace NetHelper
                         XmlWriterSettings ws = new XmlWriterSettings();
                         ws.CloseOutput = true;
 
-                        using (XmlWriter w = XmlWriter.Create(File.OpenWrite(filePath), ws))
+                        using (XmlWriter w = XmlWriter.Create(File.Create(filePath), ws))
                         {
                             w.WriteNode(r, true);
                             w.Close();
