@@ -268,7 +268,7 @@ namespace SqlServerStub
         {
             PominNaglowki();
             int dlNazwy = U16();
-            string nazwa = dlNazwy == 0xFFFF ? "sp_id_" + U16() : Tekst(dlNazwy * 2);
+            string nazwa = dlNazwy == 0xFFFF ? "sp_id_" + U16() : Tekst(dlNazwy * 2); // 10: sp_executesql
             U16();
             List<KeyValuePair<string, object>> parametry = new List<KeyValuePair<string, object>>();
             try
@@ -285,7 +285,7 @@ namespace SqlServerStub
                 Blad(ex.Message);
                 return;
             }
-            if (nazwa == "sp_id_10" || nazwa == "sp_executesql")
+            if (nazwa == "sp_id_10")
             {
                 string sql = (string)parametry[0].Value;
                 parametry.RemoveRange(0, Math.Min(2, parametry.Count));

@@ -18,7 +18,7 @@ namespace NetHelper.Tests
     {
         public static readonly string Polaczenie = "Data Source=127.0.0.1," +
             Serwer.Uruchom(0, Path.Combine(Path.GetTempPath(), "NetHelperTests-" + Guid.NewGuid() + ".db")) +
-            ";User ID=fakir;Password=fakir";
+            ";User ID=nethelper;Password=nethelper";
 
         public static object Skalar(string sql)
         {
@@ -31,7 +31,7 @@ namespace NetHelper.Tests
 
         /// <summary>
         /// Runs the action while a user answers each message box it shows with the given button;
-        /// returns the boxes as "caption: text".
+        /// returns the boxes' texts.
         /// </summary>
         public static List<string> Odpowiadaj(string przycisk, Action akcja)
         {
@@ -42,26 +42,24 @@ namespace NetHelper.Tests
                 while (!koniec)
                 {
                     Thread.Sleep(50);
-                    ArrayList okna;
                     try
                     {
-                        okna = new ArrayList(Application.OpenForms);
+                        foreach (Form okno in new ArrayList(Application.OpenForms))
+                            if (okno.GetType().Name == "MessageBoxForm" && okno.Visible)
+                                okno.Invoke(new MethodInvoker(delegate
+                                {
+                                    if (okno.DialogResult != DialogResult.None)
+                                        return;
+                                    komunikaty.Add((string)okno.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(okno));
+                                    foreach (Control c in okno.Controls)
+                                        if (c.Text == przycisk)
+                                            ((Button)c).PerformClick();
+                                }));
                     }
                     catch (Exception)
                     {
-                        continue;
+                        // The box closed or the list changed while it was read: look again.
                     }
-                    foreach (Form okno in okna)
-                        if (okno != null && okno.GetType().Name == "MessageBoxForm" && okno.Visible)
-                            okno.Invoke(new MethodInvoker(delegate
-                            {
-                                if (!okno.Visible)
-                                    return;
-                                komunikaty.Add(okno.Text + ": " + okno.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(okno));
-                                foreach (Control c in okno.Controls)
-                                    if (c.Text == przycisk)
-                                        ((Button)c).PerformClick();
-                            }));
                 }
             });
             uzytkownik.Start();

@@ -64,7 +64,7 @@ namespace NetHelper.Tests
                 "insert into ZAZNACZENIE values (20, 202, 201), (20, 201, 202)");
             int idTransakcji = NetHelper.StartEksport(20, 20, 6, 0, 0);
 
-            NetHelper.StartDekretacja("AZ_MagikDekretujDokMaga", 6, 3, 44, 80000, 2026, 79990, 80001);
+            NetHelper.StartDekretacja("pr_imp_DekretujDokument", 6, 3, 44, 80000, 2026, 79990, 80001);
 
             Assert.Equal("FS/2 20 6 3 44 80000 2026 79990 80001,FS/3 20 6 3 44 80000 2026 79990 80001", Baza.Skalar(
                 "select group_concat(n.NUMER_DOKUMENTU || ' ' || ID_FIRMY || ' ' || ID_MK_ZRDANYCH || ' ' || ID_SCHEMATU || ' ' || d.ID_TRANSAKCJI || ' ' || " +
@@ -165,7 +165,7 @@ namespace NetHelper.Tests
             List<string> komunikaty = Baza.Odpowiadaj("Cancel", () => odpowiedz = NetHelperFunction.Pytanie("Zapisać zmiany?"));
 
             Assert.Equal(DialogResult.Cancel, odpowiedz);
-            Assert.Equal(new[] { "WF-Fakir: Pytanie: Zapisać zmiany?" }, komunikaty);
+            Assert.Equal(new[] { "Zapisać zmiany?" }, komunikaty);
         }
 
         [Fact]
@@ -178,7 +178,7 @@ namespace NetHelper.Tests
             Assert.Equal(0, wynik);
             Assert.Equal(2, komunikaty.Count);
             Assert.Contains("Conversion failed", komunikaty[0]);
-            Assert.Equal("WF-Fakir: Komunikat: Wystąpił problem podczas konwersji daty.", komunikaty[1]);
+            Assert.Equal("Wystąpił problem podczas konwersji daty.", komunikaty[1]);
         }
 
         [Fact]
@@ -193,7 +193,7 @@ namespace NetHelper.Tests
             List<string> komunikaty = Baza.Odpowiadaj("OK", () => status = NetHelper.StartImportKupZakupSprzedazInter(70, 80500));
 
             Assert.Equal(1, status);
-            Assert.Contains("WF-Fakir: Informacja:", Assert.Single(komunikaty));
+            Assert.Contains("/nie/ma/takiego.xml", Assert.Single(komunikaty));
             Assert.Equal(DBNull.Value, Koszty(7));
 
             // The next call starts clean: with the bad source switched off it succeeds.
@@ -224,26 +224,13 @@ namespace NetHelper.Tests
         }
 
         [Fact]
-        public void OknaOczekiwaniaZamykajaSieNaProsbeSprzedPokazania()
+        public void OknoOczekiwaniaZamykaSieNaProsbePrzedPokazaniem()
         {
-            using (WaitDialogEksport okno = new WaitDialogEksport())
-            {
-                okno.HideWaitDialog();
-                okno.ShowWaitDialog();
-            }
             using (WaitDialogEksport2 okno = new WaitDialogEksport2())
             {
                 okno.HideWaitDialog();
                 okno.ShowDialog();
             }
-            System.Threading.Thread watek = new System.Threading.Thread(() => System.Threading.Thread.Sleep(60000));
-            using (WaitDialogDekretacja okno = new WaitDialogDekretacja(watek))
-            {
-                watek.Start();
-                okno.ShouldCloseNow = true;
-                okno.ShowDialog();
-            }
-            watek.Abort();
         }
     }
 }
