@@ -44,7 +44,6 @@ namespace NetHelper
 
         public bool ShouldCloseNow
         {
-            get { return zamknij; }
             set { zamknij = value; }
         }
 
