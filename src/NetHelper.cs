@@ -8,6 +8,7 @@ using System.Threading;
 using System.Xml;
 using System.IO;
 using System.Data;
+using System.Globalization;
 
 namespace NetHelper
 {
@@ -227,7 +228,7 @@ namespace NetHelper
 
                 cmd.Connection = cn;
 
-                SqlDataReader dr = cmd.ExecuteReader();
+                SqlDataReader dr = cmd.ExecuteReader(CommandBehavior.CloseConnection);
                 while (dr.Read())
                 {
                     // Fields are read by position, so the select list order above must match the
@@ -303,10 +304,12 @@ namespace NetHelper
                 cmd.Connection = cn;
                 cn.Open();
                 idTransakcjiImp = Convert.ToInt32(cmd.ExecuteScalar());
+                cn.Close();
                 waitEksport.HideWaitDialog();
             }
             catch (Exception ex)
             {
+                idTransakcjiImp = 0;
                 waitEksport.HideWaitDialog();
                 MessageBox.Show(ex.Message);
             }
@@ -325,8 +328,11 @@ namespace NetHelper
                 int ilosc = 0;
                 // The total is counted with the same filters as the select below (transaction,
                 // user's marks in browsers 201 to 204), plus the source id, so the progress bar
-                // reaches 100 when every selected document is posted.
+                // reaches 100 when every selected document is posted. With no documents counted
+                // (another source, or an SQL error) nothing is posted.
                 int iloscDok = GetIloscDok(idTransakcjiImp, idMkZrDanych, GloidUzytkownika);
+                if (iloscDok == 0)
+                    return;
 
                 string query = @"select ID_DOKUMENTU, NUMER_DOKUMENTU, RODZAJ_DOKUMENTU, ID_DOKUMENTU_ORYG
                                         from dbo.IMP_NAG_DOK where ID_TRANSAKCJI= @idTransImp and ID_DOKUMENTU_ORYG in
@@ -474,12 +480,13 @@ namespace NetHelper
                         }
                     }
                 }
-                catch (IOException e)
+                catch (Exception e)
                 {
                     czy_operacja_ok = false;
                     MessageBox.Show(e.Message);
                 }
-                // The dialog is hidden even after an IOException, since that is caught inside and
+                conn.Close();
+                // The dialog is hidden even after a file error, since that is caught inside and
                 // execution continues here.
                 waitEksport.HideWaitDialog();
             }
@@ -548,11 +555,13 @@ namespace NetHelper
                         cmd.Parameters.Add("data_eksportu", System.Data.SqlDbType.Int);
                         cmd.Parameters["data_eksportu"].Value = infoKup.DATA_EKSPORTU;
 
+                        // The import's Clarion date (days from 1800-12-28) and time (hundredths of a
+                        // second from midnight, plus 1).
                         cmd.Parameters.Add("data_wykonania", System.Data.SqlDbType.Int);
-                        cmd.Parameters["data_wykonania"].Value = id_firmy;
+                        cmd.Parameters["data_wykonania"].Value = (DateTime.Today - new DateTime(1800, 12, 28)).Days;
 
                         cmd.Parameters.Add("godzina_wykonania", System.Data.SqlDbType.Int);
-                        cmd.Parameters["godzina_wykonania"].Value = id_firmy;
+                        cmd.Parameters["godzina_wykonania"].Value = (int)(DateTime.Now.TimeOfDay.Ticks / 100000) + 1;
 
                         cmd.Parameters.Add("info", System.Data.SqlDbType.VarChar);
                         cmd.Parameters["info"].Value = infoKup.NAZWA_FIRMY + " " + infoKup.NIP;
@@ -596,10 +605,9 @@ namespace NetHelper
                                             pozKup.MAG_ID_DOKUMENTU_WZ = Convert.ToInt32(xdata_exp.Value);
                                             break;
                                         case "WARTOSC_ROZCH_NETTO_ZAKUP":
-                                            // The decimal point is swapped for a comma before
-                                            // parsing with the current culture; e.g. the attribute
-                                            // "12.50" is parsed from "12,50".
-                                            pozKup.WARTOSC_ROZCH_NETTO_ZAKUP = Convert.ToDecimal(xdata_exp.Value.Replace('.',','));
+                                            // The file writes decimals with a point, e.g. "12.50",
+                                            // whatever the current culture.
+                                            pozKup.WARTOSC_ROZCH_NETTO_ZAKUP = Convert.ToDecimal(xdata_exp.Value, CultureInfo.InvariantCulture);
                                             break;
                                         case "STATUS_KOSZTU":
                                             pozKup.STATUS_KOSZTU = Convert.ToInt16(xdata_exp.Value);
@@ -718,9 +726,10 @@ namespace NetHelper
                         }
                     }
                 }
-                catch (IOException)
+                catch (Exception)
                 {
                 }
+                conn.Close();
             }
             catch (SqlException)
             {
@@ -785,10 +794,10 @@ namespace NetHelper
                         cmd.Parameters["data_eksportu"].Value = infoKup.DATA_EKSPORTU;
 
                         cmd.Parameters.Add("data_wykonania", System.Data.SqlDbType.Int);
-                        cmd.Parameters["data_wykonania"].Value = id_firmy;
+                        cmd.Parameters["data_wykonania"].Value = (DateTime.Today - new DateTime(1800, 12, 28)).Days;
 
                         cmd.Parameters.Add("godzina_wykonania", System.Data.SqlDbType.Int);
-                        cmd.Parameters["godzina_wykonania"].Value = id_firmy;
+                        cmd.Parameters["godzina_wykonania"].Value = (int)(DateTime.Now.TimeOfDay.Ticks / 100000) + 1;
 
                         cmd.Parameters.Add("info", System.Data.SqlDbType.VarChar);
                         cmd.Parameters["info"].Value = infoKup.NAZWA_FIRMY + " " + infoKup.NIP;
@@ -824,7 +833,7 @@ namespace NetHelper
                                             pozKup.MAG_ID_DOKUMENTU_WZ = Convert.ToInt32(xdata_exp.Value);
                                             break;
                                         case "WARTOSC_ROZCH_NETTO_ZAKUP":
-                                            pozKup.WARTOSC_ROZCH_NETTO_ZAKUP = Convert.ToDecimal(xdata_exp.Value.Replace('.', ','));
+                                            pozKup.WARTOSC_ROZCH_NETTO_ZAKUP = Convert.ToDecimal(xdata_exp.Value, CultureInfo.InvariantCulture);
                                             break;
                                         case "STATUS_KOSZTU":
                                             pozKup.STATUS_KOSZTU = Convert.ToInt16(xdata_exp.Value);
@@ -953,8 +962,8 @@ namespace NetHelper
 
 
         /// <summary>
-        /// Returns 0 on an SQL error and asks the dialog to close; with 0 documents the select
-        /// below finds no rows to post, so no division by zero happens in the progress step.
+        /// Returns 0 on an SQL error and asks the dialog to close; with 0 documents
+        /// executeDekretacja posts nothing.
         /// </summary>
         private static int GetIloscDok( int idTransImp, int idMkZrDanych, int idUzytkownika)
         {

@@ -26,7 +26,9 @@ namespace NetHelper
             zegar.Tick += delegate
             {
                 Odswiez();
-                if (zamknij)
+                // Okno zablokowane przez okno komunikatu wątku roboczego nie daje się zamknąć, więc
+                // zamyka się dopiero po odblokowaniu.
+                if (zamknij && Enabled)
                 {
                     zegar.Stop();
                     Close();

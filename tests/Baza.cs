@@ -41,7 +41,8 @@ namespace NetHelper.Tests
             {
                 while (!koniec)
                 {
-                    Thread.Sleep(50);
+                    // Like a user, it reads the box a moment before it answers.
+                    Thread.Sleep(300);
                     try
                     {
                         foreach (Form okno in new ArrayList(Application.OpenForms))

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Xunit;
@@ -55,6 +57,14 @@ namespace NetHelper.Tests
             Assert.Equal("FS/1:101", Baza.Skalar("select group_concat(NUMER_DOKUMENTU || ':' || ID_DOKUMENTU_ORYG) from IMP_NAG_DOK where ID_TRANSAKCJI = " + idTransakcji));
             Assert.Equal(5L, Baza.Skalar("select ID_MK_ZRDANYCH from IMP_TRANSAKCJA where ID_TRANSAKCJI = " + idTransakcji));
             Assert.Equal("101,102", Baza.Skalar("select group_concat(ID_DOKUMENTU) from MAG_DOKUMENT where ZAKSIEGOWANY = 1 and ID_FIRMY = 1"));
+
+            // With the server out of reach the export shows the error and gives no transaction id,
+            // not the last one.
+            NetHelperGlo.connectionString = "Data Source=127.0.0.1,1;User ID=nethelper;Password=nethelper;Connect Timeout=2";
+            int wynik = -1;
+            List<string> komunikaty = Baza.Odpowiadaj("OK", () => wynik = NetHelper.StartEksport(1, 1, 5, 1, 1));
+            Assert.Equal(0, wynik);
+            Assert.Single(komunikaty);
         }
 
         [Fact]
@@ -70,6 +80,10 @@ namespace NetHelper.Tests
                 "select group_concat(n.NUMER_DOKUMENTU || ' ' || ID_FIRMY || ' ' || ID_MK_ZRDANYCH || ' ' || ID_SCHEMATU || ' ' || d.ID_TRANSAKCJI || ' ' || " +
                 "DATA_TRANSAKCJI || ' ' || ID_LATA_OBROT || ' ' || DATA_OKRESU || ' ' || DATA_BIEZACA) " +
                 "from DEKRET d join IMP_NAG_DOK n on n.ID_DOKUMENTU = d.IMP_ID_DOKUMENTU where n.ID_TRANSAKCJI = " + idTransakcji));
+
+            // Another source than the transaction's has no documents to post.
+            NetHelper.StartDekretacja("pr_imp_DekretujDokument", 7, 3, 45, 80000, 2026, 79990, 80001);
+            Assert.Equal(0L, Baza.Skalar("select count(*) from DEKRET where ID_TRANSAKCJI = 45"));
         }
 
         [Fact]
@@ -112,15 +126,28 @@ namespace NetHelper.Tests
             Assert.True(NetHelper.StartImportMagZakupSprzedazInterPlikXml(4, 7, 4, plik));
 
             Assert.Equal("7:401:12.5 7:402:3.25", Koszty(4));
-            Assert.Equal("Spółka 7770001|80200", Baza.Skalar("select INFO || '|' || DATA_EKSPORTU from IMP_KUP_ZAKUP_SPRZEDAZ_INTER_DATA where ID_FIRMY = 4"));
+            Assert.Equal("Spółka 7770001|80200|" + NetHelperFunction.ConvertDateToClarion(DateTime.Today.ToString("yyyy-MM-dd")), Baza.Skalar(
+                "select INFO || '|' || DATA_EKSPORTU || '|' || DATA_WYKONANIA from IMP_KUP_ZAKUP_SPRZEDAZ_INTER_DATA where ID_FIRMY = 4"));
+            long godzina = (long)Baza.Skalar("select GODZINA_WYKONANIA from IMP_KUP_ZAKUP_SPRZEDAZ_INTER_DATA where ID_FIRMY = 4");
+            Assert.InRange(DateTime.Now.TimeOfDay.TotalSeconds - godzina / 100.0, 0, 60);
         }
 
         [Fact]
         public void CichyImportPlikuXmlPrzenosiPozycjeBezOkna()
         {
             string plik = PlikXml("Sklep", 80210, Pozycja(4001, "1.10"));
+            CultureInfo kultura = Thread.CurrentThread.CurrentCulture;
 
-            NetHelper.executeImportMagZakupSprzedazInterPlikCichy(40, 9, 40, plik);
+            // The file's decimal point reads the same under a culture that uses a point.
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                NetHelper.executeImportMagZakupSprzedazInterPlikCichy(40, 9, 40, plik);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = kultura;
+            }
 
             Assert.Equal("9:4001:1.1", Koszty(40));
         }
@@ -207,9 +234,13 @@ namespace NetHelper.Tests
         {
             Baza.Skalar("insert into FIRMA values (8, 'Firma 8', '888')");
 
-            List<string> komunikaty = Baza.Odpowiadaj("OK", () => Assert.False(NetHelper.StartZapiszXmlMagZakupSprzedazInter("/nie/ma/katalogu/plik.xml", 80600, 8, 8)));
+            List<string> komunikaty = Baza.Odpowiadaj("OK", delegate
+            {
+                Assert.False(NetHelper.StartZapiszXmlMagZakupSprzedazInter("/nie/ma/katalogu/plik.xml", 80600, 8, 8));
+                Assert.False(NetHelper.StartZapiszXmlMagZakupSprzedazInter(Path.GetTempPath(), 80600, 8, 8));
+            });
 
-            Assert.Single(komunikaty);
+            Assert.Equal(2, komunikaty.Count);
         }
 
         [Fact]
