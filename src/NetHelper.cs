@@ -926,9 +926,7 @@ namespace NetHelper
         /// </summary>
         private static void WriteToDatabase(System.Data.DataTable dataTable)
         {
-            String str = NetHelperGlo.connectionString;
-
-            using (SqlConnection destinationConnection = new SqlConnection(str))
+            using (SqlConnection destinationConnection = new SqlConnection(NetHelperGlo.connectionString))
             {
                 SqlBulkCopy bulkCopy =
                     new SqlBulkCopy(

@@ -50,8 +50,7 @@ namespace NetHelper
         /// </summary>
         public static DialogResult Pytanie(string pytanie)
         {
-            DialogResult Odp = MessageBox.Show(pytanie, "WF-Fakir: Pytanie", MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
-            return Odp;
+            return MessageBox.Show(pytanie, "WF-Fakir: Pytanie", MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
         }
 
         public static void Informacja(string tekst)
