@@ -210,7 +210,7 @@ namespace NetHelper
             {
                 cn = new SqlConnection(NetHelperGlo.connectionString);
                 cn.Open();
-                string WyborEksportu = "select ko.ID_UZYTKOWNIKA" +
+                string query = "select ko.ID_UZYTKOWNIKA" +
                                               ",ko.ID_FIRMY"+
 	                                          ",ki.ID_ZRODLA_DANYCH"+
 	                                          ",ki.SCIEZKA_PLIKU"+
@@ -220,7 +220,7 @@ namespace NetHelper
 	                                       "inner join KUP_KONFIG_IMPORT ki on ko.ID_KUP_KONFIG_OKNO = ki.ID_KUP_KONFIG_OKNO and ki.STATUS = 1 "+
 	                                       "inner join MK_ZRDANYCH zr on ki.ID_ZRODLA_DANYCH = zr.ID_MK_ZRDANYCH "+
                                         "where ko.ID_KUP_KONFIG_OKNO = @id_kup_konfig_okno";
-                SqlCommand cmd = new SqlCommand(WyborEksportu);
+                SqlCommand cmd = new SqlCommand(query);
                 cmd.CommandTimeout = 0;
 
                 cmd.Parameters.Add("id_kup_konfig_okno", System.Data.SqlDbType.Int);
@@ -519,7 +519,7 @@ namespace NetHelper
                 dataTable.Columns.Add("WARTOSC_ROZCH_NETTO_ZAKUP", typeof(decimal));
                 dataTable.Columns.Add("STATUS_KOSZTU", typeof(System.Int16));
 
-                 int pkeyGeneric = 0;
+                 int idDaty = 0;
                 while (xmlReader.Read())
                 {
                     if (xmlReader.Name == "INFO_EKSPORTU")
@@ -571,7 +571,7 @@ namespace NetHelper
                         // The connection opened here stays open and is reused below to run the
                         // procedure that moves the buffered rows on, so it is closed only at the
                         // end.
-                        pkeyGeneric = Convert.ToInt32(cmd.ExecuteScalar());
+                        idDaty = Convert.ToInt32(cmd.ExecuteScalar());
                        }
 
                     if (xmlReader.Name == "DANE_EKSPORTU")
@@ -587,7 +587,7 @@ namespace NetHelper
                                 // Every row carries the key of the header row inserted for
                                 // INFO_EKSPORTU, so that element must come before DANE_EKSPORTU in
                                 // the file; otherwise rows get ID_DATY 0.
-                                pozKup.ID_DATY = pkeyGeneric;
+                                pozKup.ID_DATY = idDaty;
                                 while (xdata_exp.MoveToNextAttribute())
                                 {
                                     switch (xdata_exp.Name)
@@ -641,7 +641,7 @@ namespace NetHelper
                 cmd2.Parameters.Add("id_daty", System.Data.SqlDbType.Int);
                 // The procedure gets the header key of this file, so it only handles the rows
                 // buffered by this import.
-                cmd2.Parameters["id_daty"].Value = pkeyGeneric;
+                cmd2.Parameters["id_daty"].Value = idDaty;
 
                 cmd2.Parameters.Add("id_firmy", System.Data.SqlDbType.Int);
                 cmd2.Parameters["id_firmy"].Value = id_firmy;
@@ -759,7 +759,7 @@ namespace NetHelper
                 dataTable.Columns.Add("WARTOSC_ROZCH_NETTO_ZAKUP", typeof(decimal));
                 dataTable.Columns.Add("STATUS_KOSZTU", typeof(System.Int16));
 
-                int pkeyGeneric = 0;
+                int idDaty = 0;
                 while (xmlReader.Read())
                 {
                     if (xmlReader.Name == "INFO_EKSPORTU")
@@ -804,7 +804,7 @@ namespace NetHelper
 
                         cn.Open();
 
-                        pkeyGeneric = Convert.ToInt32(cmd.ExecuteScalar());
+                        idDaty = Convert.ToInt32(cmd.ExecuteScalar());
                     }
 
                     if (xmlReader.Name == "DANE_EKSPORTU")
@@ -815,7 +815,7 @@ namespace NetHelper
                             if (xdata_exp.NodeType == XmlNodeType.Element && xdata_exp.HasAttributes)
                             {
                                 pozKup = new ListPozycjaKup();
-                                pozKup.ID_DATY = pkeyGeneric;
+                                pozKup.ID_DATY = idDaty;
                                 while (xdata_exp.MoveToNextAttribute())
                                 {
                                     switch (xdata_exp.Name)
@@ -861,7 +861,7 @@ namespace NetHelper
                 cmd2.CommandTimeout = 0;
 
                 cmd2.Parameters.Add("id_daty", System.Data.SqlDbType.Int);
-                cmd2.Parameters["id_daty"].Value = pkeyGeneric;
+                cmd2.Parameters["id_daty"].Value = idDaty;
 
                 cmd2.Parameters.Add("id_firmy", System.Data.SqlDbType.Int);
                 cmd2.Parameters["id_firmy"].Value = id_firmy;
